@@ -1,4 +1,3 @@
-using SyleZo.Core.Constants;
 using SyleZo.Core.Http;
 using Grpc.Core;
 

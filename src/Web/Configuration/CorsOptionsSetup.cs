@@ -8,6 +8,8 @@ namespace SyleZo.Core.Web.Configuration;
 /// </summary>
 public partial class CorsOptionsSetup : IConfigureOptions<Microsoft.AspNetCore.Cors.Infrastructure.CorsOptions>
 {
+    private readonly IOptions<SyleZo.Core.Web.Configuration.CorsOptions> _corsOptions;
+
     /// <summary>
     /// 构造函数
     /// </summary>

@@ -9,6 +9,8 @@ namespace SyleZo.Core.Web.Configuration;
 /// </summary>
 public partial class CsrfAntiforgeryOptionsSetup : IConfigureOptions<AntiforgeryOptions>
 {
+    private readonly IOptions<CsrfOptions> _csrfOptions;
+
     /// <summary>
     /// 初始化 CSRF 防伪配置设置
     /// </summary>

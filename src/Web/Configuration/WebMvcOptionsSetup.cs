@@ -11,6 +11,7 @@ namespace SyleZo.Core.Web.Configuration;
 public partial class WebMvcOptionsSetup : IConfigureOptions<MvcOptions>
 {
     private readonly ILogger<WebMvcOptionsSetup> _logger;
+    private readonly IOptions<SyleZo.Core.Web.Configuration.WebOptions> _webOptions;
 
     /// <summary>
     /// 构造函数

@@ -19,6 +19,7 @@ namespace SyleZo.Core.Web.Filters;
 public partial class CsrfValidationFilter : IAsyncAuthorizationFilter
 {
     private readonly ICsrfTokenProvider _tokenProvider;
+    private readonly SyleZo.Core.Web.Configuration.CsrfOptions _options;
 
     public CsrfValidationFilter(
         ICsrfTokenProvider tokenProvider,

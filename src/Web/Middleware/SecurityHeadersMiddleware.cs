@@ -15,6 +15,7 @@ namespace SyleZo.Core.Web.Middleware;
 public partial class SecurityHeadersMiddleware
 {
     private readonly RequestDelegate _next;
+    private readonly SyleZo.Core.Web.Configuration.SecurityHeadersOptions _options;
 
     /// <summary>
     /// Options are optional: with none registered, a default SecurityHeadersOptions is used, so the

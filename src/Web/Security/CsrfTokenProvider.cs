@@ -11,6 +11,7 @@ namespace SyleZo.Core.Web.Security;
 public partial class CsrfTokenProvider : ICsrfTokenProvider
 {
     private readonly IAntiforgery _antiforgery;
+    private readonly CsrfOptions _options;
 
     public CsrfTokenProvider(
         IAntiforgery antiforgery,
