@@ -36,6 +36,7 @@ public static class WebServiceExtensions
         // 添加上下文服务
         services.TryAddScoped<SyleZo.Core.Web.Context.IUserContext, SyleZo.Core.Web.Context.UserContext>();
         services.TryAddScoped<SyleZo.Core.Web.Context.IRequestContext, SyleZo.Core.Web.Context.RequestContext>();
+        services.TryAddScoped<SyleZo.Core.Http.IClientIpProvider, SyleZo.Core.Web.Utils.HttpContextClientIpProvider>();
 
         // 注册 MVC 配置
         services.AddTransient<Microsoft.Extensions.Options.IConfigureOptions<Microsoft.AspNetCore.Mvc.MvcOptions>, WebMvcOptionsSetup>();
@@ -68,11 +69,11 @@ public static class WebServiceExtensions
             Logging.Log.Information("[WebServiceExtensions] 安全头中间件已启用");
         }
 
-        // CSRF 防护中间件
-        if (options.EnableCsrf)
+        // 请求日志中间件
+        if (options.EnableRequestLogging)
         {
-            app.UseSyleZoCsrf();
-            Logging.Log.Information("[WebServiceExtensions] CSRF 防护中间件已启用");
+            app.UseSyleZoRequestLogging();
+            Logging.Log.Information("[WebServiceExtensions] 请求日志中间件已启用");
         }
 
         // 全局异常处理中间件
@@ -80,13 +81,6 @@ public static class WebServiceExtensions
         {
             app.UseSyleZoExceptionHandler();
             Logging.Log.Information("[WebServiceExtensions] 全局异常处理中间件已启用");
-        }
-
-        // 请求日志中间件
-        if (options.EnableRequestLogging)
-        {
-            app.UseSyleZoRequestLogging();
-            Logging.Log.Information("[WebServiceExtensions] 请求日志中间件已启用");
         }
 
         // CORS 中间件（支持多策略）
@@ -114,6 +108,13 @@ public static class WebServiceExtensions
 
         // 路由
         app.UseRouting();
+
+        // CSRF 防护中间件（在路由之后，以便读取端点上的 [SkipCsrfValidation]）
+        if (options.EnableCsrf)
+        {
+            app.UseSyleZoCsrf();
+            Logging.Log.Information("[WebServiceExtensions] CSRF 防护中间件已启用");
+        }
 
         // 身份验证和授权
         app.UseAuthentication();

@@ -61,7 +61,12 @@ public class IdempotentAttribute : Attribute, IAsyncActionFilter
 
         try
         {
-            await next();
+            var executedContext = await next();
+            // MVC 将 Action 抛出的异常放在执行后的上下文中交回，未被处理时释放幂等键以允许重试
+            if (executedContext.Exception != null && !executedContext.ExceptionHandled)
+            {
+                await cache.RemoveAsync(key);
+            }
         }
         catch
         {

@@ -44,12 +44,13 @@ public class UnifyResultFilter : IResultFilter
 
         if (result is StatusCodeResult statusCodeResult)
         {
-            // A bare status code becomes an ObjectResult whose own StatusCode is not set.
+            // A bare error status code becomes an ObjectResult with the same status code; a success
+            // code becomes a wrapped 200, since codes such as 204 may carry no body.
             var apiResult = statusCodeResult.StatusCode >= 400
                 ? ApiResult.Fail(statusCodeResult.StatusCode, $"HTTP {statusCodeResult.StatusCode}")
                 : ApiResult.Ok();
 
-            context.Result = new ObjectResult(apiResult);
+            context.Result = new ObjectResult(apiResult) { StatusCode = apiResult.Success ? null : statusCodeResult.StatusCode };
         }
     }
 

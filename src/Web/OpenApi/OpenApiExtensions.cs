@@ -188,7 +188,7 @@ public static class OpenApiExtensions
                 // The Scalar route and the OpenAPI pattern must share OpenApiRoutePrefix so the UI
                 // can fetch the spec. For example, prefixes "scalar" and "openapi" give /scalar/v1
                 // loading /openapi/v1/openapi.json.
-                endpoints.MapScalarApiReference($"/{options.ScalarRoutePrefix}/{{documentName}}", scalarOptions =>
+                endpoints.MapScalarApiReference($"/{options.ScalarRoutePrefix}", scalarOptions =>
                 {
                     scalarOptions
                         .WithTitle(options.Title)
@@ -234,7 +234,7 @@ public static class OpenApiExtensions
             {
                 // This overload uses the caller's environment instead of resolving one from
                 // services, and otherwise maps the same routes.
-                endpoints.MapScalarApiReference($"/{options.ScalarRoutePrefix}/{{documentName}}", scalarOptions =>
+                endpoints.MapScalarApiReference($"/{options.ScalarRoutePrefix}", scalarOptions =>
                 {
                     scalarOptions
                         .WithTitle(options.Title)
