@@ -52,7 +52,16 @@ public static class HttpClientExtensions
                 client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
             })
             .AddHttpMessageHandler<RemoteServiceDelegatingHandler>()
-            .AddStandardResilienceHandler();
+            .AddStandardResilienceHandler()
+            .Configure((resilience, serviceProvider) =>
+            {
+                // 超时与重试次数取自绑定的 RemoteServiceOptions；单次尝试超时不得超过总超时
+                var remote = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<RemoteServiceOptions>>().Value;
+                resilience.TotalRequestTimeout.Timeout = TimeSpan.FromSeconds(remote.DefaultTimeoutSeconds);
+                if (resilience.AttemptTimeout.Timeout > resilience.TotalRequestTimeout.Timeout)
+                    resilience.AttemptTimeout.Timeout = resilience.TotalRequestTimeout.Timeout;
+                resilience.Retry.MaxRetryAttempts = remote.RetryCount;
+            });
 
         // Transient because the factory needs a fresh handler instance for each pipeline it
         // builds.

@@ -82,4 +82,16 @@ public static class TestHost
         await app.StartAsync();
         return app;
     }
+
+    /// <summary>Starts a Kestrel host on 127.0.0.1 with a free port; its address is app.Urls.First().</summary>
+    public static async Task<WebApplication> StartLoopbackAsync(Action<WebApplicationBuilder>? services, Action<WebApplication> map)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Development" });
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        services?.Invoke(builder);
+        var app = builder.Build();
+        map(app);
+        await app.StartAsync();
+        return app;
+    }
 }
