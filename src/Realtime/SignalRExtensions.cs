@@ -107,13 +107,13 @@ public static class SignalRExtensions
     /// 映射所有 Hub 端点（自动扫描所有 Hub 派生类型）
     /// </summary>
     /// <param name="app">端点路由构建器</param>
-    /// <param name="hubRoutePrefix">Hub 路由前缀，默认 /hubs</param>
+    /// <param name="hubRoutePrefix">Hub 路由前缀，默认取 SignalROptions.HubRoutePrefix（/hubs）</param>
     public static IEndpointRouteBuilder MapSyleZoHubs(this IEndpointRouteBuilder app,
         string? hubRoutePrefix = null)
     {
         // Trailing slashes are trimmed so "/hubs/" and "/hubs" both yield "/hubs/notification"
         // rather than a double slash.
-        var routePrefix = (hubRoutePrefix ?? "/hubs").TrimEnd('/');
+        var routePrefix = (hubRoutePrefix ?? app.ServiceProvider.GetRequiredService<IOptions<SignalROptions>>().Value.HubRoutePrefix).TrimEnd('/');
 
         // 通过反射找到 MapHub<T> 泛型方法
         var mapHubMethod = typeof(HubEndpointRouteBuilderExtensions)
