@@ -1,4 +1,5 @@
 using SyleZo.Core.Grpc.Context;
+using SyleZo.Core.Grpc.Health;
 using SyleZo.Core.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -27,6 +28,10 @@ public static class GrpcExtensions
 
         // 注册服务端拦截器（依赖 IGrpcContextAccessor，必须 Scoped）
         services.TryAddScoped<GrpcContextServerInterceptor>();
+
+        // 注册 gRPC 服务健康状态与健康检查
+        services.TryAddSingleton<GrpcServerHealthStatus>();
+        services.AddHealthChecks().AddCheck<GrpcServerHealthCheck>("grpc");
 
         Log.Information("[Grpc] gRPC 服务端基础设施已注册（上下文访问器 + 拦截器）");
         return services;
