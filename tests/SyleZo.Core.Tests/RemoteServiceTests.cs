@@ -87,8 +87,9 @@ public class RemoteServiceTests : IAsyncLifetime
         using var none = Client(new());
         Assert.Equal("2", (await none.GetRequiredService<IRemoteServiceClient>().GetAsync<JsonElement>(literal, "/orders/2")).GetProperty("id").GetString());
 
-        using var unresolved = Client(new() { ["RemoteService:RetryCount"] = "1" }, new MapDiscovery(new()));
-        await Assert.ThrowsAnyAsync<HttpRequestException>(() =>
+        // The unknown name stays the literal host, which does not resolve (or times out where DNS is unreachable).
+        using var unresolved = Client(new() { ["RemoteService:RetryCount"] = "1", ["RemoteService:DefaultTimeoutSeconds"] = "5" }, new MapDiscovery(new()));
+        await Assert.ThrowsAnyAsync<Exception>(() =>
             unresolved.GetRequiredService<IRemoteServiceClient>().GetAsync<JsonElement>("no-such-service.invalid", "/orders/3"));
     }
 
