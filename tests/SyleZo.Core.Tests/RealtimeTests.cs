@@ -125,8 +125,9 @@ public class RealtimeTests
         await using var client = await ConnectAsync(first, user: "u1");
 
         using var scope = second.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IRealtimePush<NotificationHub>>().SendToUserAsync("u1", "notify", ["across"]);
-        await scope.ServiceProvider.GetRequiredService<IRealtimePush<NotificationHub>>().SendToAllAsync("notify", ["end"]);
+        var push = scope.ServiceProvider.GetRequiredService<IRealtimePush<NotificationHub>>();
+        await push.SendToUserAsync("u1", "notify", ["across"]);
+        await push.SendToAllAsync("notify", ["end"]);
 
         Assert.Equal(["across"], await client.UntilAsync("end"));
     }
