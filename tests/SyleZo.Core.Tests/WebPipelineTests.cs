@@ -46,6 +46,8 @@ public class PipelineController(ICsrfTokenProvider? csrf = null) : ControllerBas
 
     [HttpGet("raw"), NonUnify] public object Raw() => new { id = 7 };
 
+    [HttpGet("text")] public string Text() => "hello";
+
     [HttpGet("missing")] public IActionResult Missing() => NotFound("order 7 is missing");
 
     [HttpPost("orders")] public object Create([FromBody] OrderModel model) => new { model.Name };
@@ -146,6 +148,10 @@ public class WebPipelineTests
         Assert.Equal(7, wrapped.GetProperty("data").GetProperty("id").GetInt32());
         Assert.False(string.IsNullOrEmpty(wrapped.GetProperty("traceId").GetString()));
 
+        var text = await client.GetAsync("/t/text");
+        Assert.Equal(HttpStatusCode.OK, text.StatusCode);
+        Assert.Equal("hello", (await Json(text)).GetProperty("data").GetString());
+
         var raw = await Json(await client.GetAsync("/t/raw"));
         Assert.Equal(7, raw.GetProperty("id").GetInt32());
         Assert.False(raw.TryGetProperty("success", out _));
@@ -238,19 +244,33 @@ public class WebPipelineTests
             o => { o.EnableCsrf = true; o.EnableCors = true; o.EnableOpenApi = true; });
 
     [Fact]
-    public async Task Csrf_token_round_trip_passes_and_a_post_without_it_is_refused()
+    public async Task Csrf_token_round_trip_passes_for_its_own_user_and_a_post_without_it_is_refused()
     {
         await using var app = await StartFullAsync();
         var client = app.GetTestClient();
 
-        var tokenResponse = await client.GetAsync("/t/csrf-token");
-        var token = (await Json(tokenResponse)).GetProperty("data").GetProperty("token").GetString();
-        var cookie = tokenResponse.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("XSRF-TOKEN=")).Split(';')[0];
+        async Task<(string? Token, string Cookie)> IssueAsync(string? user)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/t/csrf-token");
+            if (user != null) request.Headers.Add("X-Test-User", user);
+            var response = await client.SendAsync(request);
+            return ((await Json(response)).GetProperty("data").GetProperty("token").GetString(),
+                response.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("XSRF-TOKEN=")).Split(';')[0]);
+        }
 
-        var withToken = new HttpRequestMessage(HttpMethod.Post, "/t/orders") { Content = Body(new { name = "n" }) };
-        withToken.Headers.Add("X-CSRF-TOKEN", token);
-        withToken.Headers.Add("Cookie", cookie);
-        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(withToken)).StatusCode);
+        async Task<HttpStatusCode> PostAsync((string? Token, string Cookie) csrf, string? user)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "/t/orders") { Content = Body(new { name = "n" }) };
+            request.Headers.Add("X-CSRF-TOKEN", csrf.Token);
+            request.Headers.Add("Cookie", csrf.Cookie);
+            if (user != null) request.Headers.Add("X-Test-User", user);
+            return (await client.SendAsync(request)).StatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.OK, await PostAsync(await IssueAsync(null), null));
+        // A token is bound to the user it was issued to, so the middleware must see the signed-in user.
+        Assert.Equal(HttpStatusCode.OK, await PostAsync(await IssueAsync("u1"), "u1"));
+        Assert.Equal(HttpStatusCode.Forbidden, await PostAsync(await IssueAsync(null), "u1"));
 
         var without = await client.PostAsync("/t/orders", Body(new { name = "n" }));
         Assert.Equal(HttpStatusCode.Forbidden, without.StatusCode);

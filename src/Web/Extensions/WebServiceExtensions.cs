@@ -109,15 +109,16 @@ public static class WebServiceExtensions
         // 路由
         app.UseRouting();
 
-        // CSRF 防护中间件（在路由之后，以便读取端点上的 [SkipCsrfValidation]）
+        // 身份验证和授权
+        app.UseAuthentication();
+
+        // CSRF 防护中间件（在路由和身份验证之后，以便读取端点上的 [SkipCsrfValidation]，并按当前用户验证令牌）
         if (options.EnableCsrf)
         {
             app.UseSyleZoCsrf();
             Logging.Log.Information("[WebServiceExtensions] CSRF 防护中间件已启用");
         }
 
-        // 身份验证和授权
-        app.UseAuthentication();
         app.UseAuthorization();
 
         // 端点

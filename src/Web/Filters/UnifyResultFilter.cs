@@ -26,6 +26,8 @@ public class UnifyResultFilter : IResultFilter
         // Values that are already ApiResult are left untouched, so they are never wrapped twice.
         if (result is ObjectResult { Value: not ApiResult } objectResult)
         {
+            // The writer serialises with DeclaredType, which must not stay the action's return type.
+            objectResult.DeclaredType = null;
             var traceId = context.HttpContext.TraceIdentifier;
 
             var statusCode = objectResult.StatusCode;
