@@ -61,17 +61,15 @@ public static class HttpClientExtensions
                 if (resilience.AttemptTimeout.Timeout > resilience.TotalRequestTimeout.Timeout)
                     resilience.AttemptTimeout.Timeout = resilience.TotalRequestTimeout.Timeout;
                 resilience.Retry.MaxRetryAttempts = remote.RetryCount;
+                Log.Information("[HttpClient] 远程服务客户端已注册: Timeout={Timeout}s, Retry={Retry}",
+                    remote.DefaultTimeoutSeconds,
+                    remote.RetryCount);
             });
 
         // Transient because the factory needs a fresh handler instance for each pipeline it
         // builds.
         services.TryAddTransient<RemoteServiceDelegatingHandler>();
         services.TryAddTransient<IRemoteServiceClient, RemoteServiceClient>();
-
-        // The logged 30 and 3 are fixed literals, not read from RemoteServiceOptions.
-        Log.Information("[HttpClient] 远程服务客户端已注册: Timeout={Timeout}s, Retry={Retry}",
-            30,
-            3);
 
         return services;
     }

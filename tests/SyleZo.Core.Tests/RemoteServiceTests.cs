@@ -131,7 +131,7 @@ public class RemoteServiceTests : IAsyncLifetime
         incoming.Request.Headers["authorization"] = "Bearer abc";
         incoming.Request.Headers["x-trace-id"] = "trace-1";
         incoming.User = new ClaimsPrincipal(new ClaimsIdentity(
-            [new Claim(ClaimTypes.NameIdentifier, "user-7"), new Claim("etur:tenant_id", "tenant-3")], "test"));
+            [new Claim(ClaimTypes.NameIdentifier, "user-7"), new Claim(ClaimTypes.Name, "张三"), new Claim("etur:tenant_id", "tenant-3")], "test"));
         accessor.HttpContext = incoming;
 
         var headers = (await client.GetAsync<JsonElement>(literal, "/orders/1")).GetProperty("headers");
@@ -139,6 +139,7 @@ public class RemoteServiceTests : IAsyncLifetime
         Assert.Equal("trace-1", headers.GetProperty("x-trace-id").GetString());
         Assert.Equal("user-7", headers.GetProperty("x-user-id").GetString());
         Assert.Equal("tenant-3", headers.GetProperty("x-tenant-id").GetString());
+        Assert.Equal("张三", Uri.UnescapeDataString(headers.GetProperty("x-user-name").GetString()!));
 
         accessor.HttpContext = new DefaultHttpContext { TraceIdentifier = "request-9" };
         headers = (await client.GetAsync<JsonElement>(literal, "/orders/1")).GetProperty("headers");
