@@ -8,12 +8,17 @@ namespace SyleZo.Core.Grpc;
 /// <summary>
 /// gRPC服务端拦截器 - 自动注入RequestContext
 /// </summary>
-public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) : Interceptor
+public class GrpcContextServerInterceptor(
+    IGrpcContextAccessor contextAccessor,
+    IServerCallContextAccessor serverCallContextAccessor) : Interceptor
 {
     #region 字段
 
     private readonly IGrpcContextAccessor _contextAccessor =
         contextAccessor ?? throw new ArgumentNullException(nameof(contextAccessor));
+
+    private readonly IServerCallContextAccessor _serverCallContextAccessor =
+        serverCallContextAccessor ?? throw new ArgumentNullException(nameof(serverCallContextAccessor));
 
     #endregion
 
@@ -36,6 +41,7 @@ public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) 
         var grpcContext = context.GetGrpcContext();
 
         _contextAccessor.FullContext = grpcContext;
+        _serverCallContextAccessor.ServerCallContext = context;
 
         try
         {
@@ -47,6 +53,7 @@ public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) 
         finally
         {
             _contextAccessor.FullContext = null;
+            _serverCallContextAccessor.ServerCallContext = null;
         }
     }
 
@@ -67,6 +74,7 @@ public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) 
         var grpcContext = context.GetGrpcContext();
 
         _contextAccessor.FullContext = grpcContext;
+        _serverCallContextAccessor.ServerCallContext = context;
 
         try
         {
@@ -75,6 +83,7 @@ public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) 
         finally
         {
             _contextAccessor.FullContext = null;
+            _serverCallContextAccessor.ServerCallContext = null;
         }
     }
 
@@ -96,6 +105,7 @@ public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) 
         var grpcContext = context.GetGrpcContext();
 
         _contextAccessor.FullContext = grpcContext;
+        _serverCallContextAccessor.ServerCallContext = context;
 
         try
         {
@@ -104,6 +114,7 @@ public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) 
         finally
         {
             _contextAccessor.FullContext = null;
+            _serverCallContextAccessor.ServerCallContext = null;
         }
     }
 
@@ -125,6 +136,7 @@ public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) 
         var grpcContext = context.GetGrpcContext();
 
         _contextAccessor.FullContext = grpcContext;
+        _serverCallContextAccessor.ServerCallContext = context;
 
         try
         {
@@ -133,6 +145,7 @@ public class GrpcContextServerInterceptor(IGrpcContextAccessor contextAccessor) 
         finally
         {
             _contextAccessor.FullContext = null;
+            _serverCallContextAccessor.ServerCallContext = null;
         }
     }
 

@@ -42,12 +42,13 @@ public class GrpcFailureController : ControllerBase
 public class GrpcTests
 {
     [Fact]
-    public async Task Interceptor_exposes_the_callers_metadata_during_the_call_and_clears_it_after()
+    public async Task Interceptor_exposes_the_callers_metadata_and_call_during_the_call_and_clears_them_after()
     {
         using var provider = new ServiceCollection().AddSyleZoGrpc().BuildServiceProvider();
         using var scope = provider.CreateScope();
         var interceptor = scope.ServiceProvider.GetRequiredService<GrpcContextServerInterceptor>();
         var accessor = scope.ServiceProvider.GetRequiredService<IGrpcContextAccessor>();
+        var callAccessor = scope.ServiceProvider.GetRequiredService<IServerCallContextAccessor>();
         var userId = Guid.NewGuid();
 
         var headers = new Metadata
@@ -59,9 +60,12 @@ public class GrpcTests
             { "x-client-ip", "203.0.113.7" },
         };
         GrpcContext? seen = null;
-        var reply = await interceptor.UnaryServerHandler<string, string>("request", new TestCallContext(headers), (request, _) =>
+        ServerCallContext? seenCall = null;
+        var call = new TestCallContext(headers);
+        var reply = await interceptor.UnaryServerHandler<string, string>("request", call, (request, _) =>
         {
             seen = accessor.FullContext;
+            seenCall = callAccessor.ServerCallContext;
             return Task.FromResult(request + " handled");
         });
 
@@ -73,6 +77,8 @@ public class GrpcTests
         Assert.Equal(new DateTime(2023, 11, 14, 22, 13, 20, DateTimeKind.Utc), seen.Deadline);
         Assert.Equal("203.0.113.7", seen.ClientIp);
         Assert.Null(accessor.FullContext);
+        Assert.Same(call, seenCall);
+        Assert.Null(callAccessor.ServerCallContext);
     }
 
     [Fact]
