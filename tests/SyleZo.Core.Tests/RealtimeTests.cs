@@ -127,9 +127,9 @@ public class RealtimeTests
         using var scope = second.Services.CreateScope();
         var push = scope.ServiceProvider.GetRequiredService<IRealtimePush<NotificationHub>>();
         await push.SendToUserAsync("u1", "notify", ["across"]);
-        await push.SendToAllAsync("notify", ["end"]);
 
-        Assert.Equal(["across"], await client.UntilAsync("end"));
+        // Redis channels are not ordered against each other, so wait for the push itself.
+        Assert.Empty(await client.UntilAsync("across"));
     }
 
     [Fact]
