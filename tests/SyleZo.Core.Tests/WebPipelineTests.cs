@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using Asp.Versioning;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
@@ -12,12 +13,14 @@ using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Serilog.Events;
 using SyleZo.Core.Caching;
 using SyleZo.Core.Exceptions;
 using SyleZo.Core.Features;
 using SyleZo.Core.Http;
 using SyleZo.Core.Web;
+using SyleZo.Core.Web.Configuration;
 using SyleZo.Core.Web.Context;
 using SyleZo.Core.Web.Extensions;
 using SyleZo.Core.Web.Filters;
@@ -70,6 +73,11 @@ public class PipelineController(ICsrfTokenProvider? csrf = null) : ControllerBas
         Interlocked.Increment(ref IdempotentRuns);
         return id == 0 ? throw new InvalidOperationException("boom") : new { id };
     }
+
+    [HttpPost("idempotent-order"), Idempotent]
+    public object IdempotentOrder([FromBody] OrderModel model, CancellationToken cancellationToken) => new { model.Name };
+
+    [HttpGet("cors/off"), DisableCors] public object CorsOff() => "ok";
 
     [HttpGet("feature"), RequireFeature("beta")] public object Feature() => "beta on";
 
@@ -201,18 +209,23 @@ public class WebPipelineTests
         await using var app = await TestHost.StartWebAsync(after: a => a.MapGet("/health/live", () => "up"));
         var client = app.GetTestClient();
 
-        await client.PostAsync("/t/orders?probe=mask", Body(new { name = "n", password = "hunter2" }));
+        await client.PostAsync("/t/orders?probe=mask&token=t0k3n", Body(new { name = "n", password = "hunter2" }));
         await client.GetAsync("/t/crash?probe=status");
         await client.GetAsync("/health/live");
 
-        var masked = Assert.Single(LogCapture.Matching("/t/orders?probe=mask ->"));
-        Assert.Contains("***", masked.RenderMessage());
+        var masked = Assert.Single(LogCapture.Matching("/t/orders?probe=mask&token=*** ->"));
         Assert.DoesNotContain("hunter2", masked.RenderMessage());
+        Assert.DoesNotContain("t0k3n", masked.RenderMessage());
 
         var crashed = Assert.Single(LogCapture.Matching("/t/crash?probe=status -> 500"));
         Assert.Equal(LogEventLevel.Error, crashed.Level);
 
         Assert.Empty(LogCapture.Matching("/health/live"));
+
+        // Without the exception handler the exception passes the logger, which must not log the default 200.
+        await using var bare = await TestHost.StartWebAsync(web: o => o.EnableExceptionHandler = false);
+        await Record.ExceptionAsync(() => bare.GetTestClient().GetAsync("/t/crash?probe=unhandled"));
+        Assert.Equal(LogEventLevel.Error, Assert.Single(LogCapture.Matching("/t/crash?probe=unhandled -> 500")).Level);
     }
 
     [Fact]
@@ -307,6 +320,23 @@ public class WebPipelineTests
         var allowed = await Preflight("https://app.example");
         Assert.Equal("https://app.example", allowed.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.False((await Preflight("https://evil.example")).Headers.Contains("Access-Control-Allow-Origin"));
+
+        var disabled = new HttpRequestMessage(HttpMethod.Get, "/t/cors/off");
+        disabled.Headers.Add("Origin", "https://app.example");
+        Assert.False((await client.SendAsync(disabled)).Headers.Contains("Access-Control-Allow-Origin"));
+
+        static Microsoft.AspNetCore.Cors.Infrastructure.CorsPolicy Policy(Action<CorsOptions> configure)
+        {
+            var options = new CorsOptions();
+            configure(options);
+            var cors = new Microsoft.AspNetCore.Cors.Infrastructure.CorsOptions();
+            new CorsOptionsSetup(Options.Create(options)).Configure(cors);
+            return cors.GetPolicy(options.PolicyName)!;
+        }
+
+        Assert.False(Policy(o => o.AllowCredentials = true).IsOriginAllowed("https://evil.example"));
+        Assert.True(Policy(o => o.SignalRSupport = true).AllowAnyHeader);
+        Assert.Contains("x-custom", Policy(o => { o.WithHeaders = ["x-custom"]; o.SignalRSupport = true; }).Headers);
     }
 
     [Fact]
@@ -338,6 +368,12 @@ public class WebPipelineTests
         Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsync("/t/idempotent/0", null)).StatusCode);
         Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsync("/t/idempotent/0", null)).StatusCode);
         Assert.Equal(before + 2, PipelineController.IdempotentRuns);
+
+        // The action's CancellationToken is no request argument: different bodies get different keys, a repeat the same.
+        async Task<HttpStatusCode> OrderAsync(string name) => (await client.PostAsync("/t/idempotent-order", Body(new { name }))).StatusCode;
+        Assert.Equal(HttpStatusCode.OK, await OrderAsync("a"));
+        Assert.Equal(HttpStatusCode.OK, await OrderAsync("b"));
+        Assert.Equal(HttpStatusCode.Conflict, await OrderAsync("a"));
     }
 
     [Fact]

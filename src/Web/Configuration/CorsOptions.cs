@@ -13,7 +13,7 @@ public class CorsOptions : IConfigurableOptions
     /// <summary>策略名称</summary>
     public string PolicyName { get; set; } = "SyleZo.Cors";
 
-    /// <summary>允许的来源（为空时允许所有来源）</summary>
+    /// <summary>允许的来源（为空时允许所有来源，但启用凭证时不允许任何来源）</summary>
     public string[] WithOrigins { get; set; } = [];
 
     /// <summary>允许的请求头（为空时允许所有）</summary>

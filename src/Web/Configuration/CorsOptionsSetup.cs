@@ -48,11 +48,11 @@ public partial class CorsOptionsSetup : IConfigureOptions<Microsoft.AspNetCore.C
         }
         else
         {
-            // 如果启用了凭证（Cookie/Token），不能使用 AllowAnyOrigin，需要使用动态验证
+            // 如果启用了凭证（Cookie/Token），不能允许任意来源，凭证请求须在 WithOrigins 中显式配置来源
             if (options.AllowCredentials)
             {
-                // 使用 SetIsOriginAllowed 允许所有来源
-                builder.SetIsOriginAllowed(_ => true);
+                // 未配置来源时不允许任何跨域来源
+                builder.SetIsOriginAllowed(_ => false);
             }
             else
             {
@@ -108,8 +108,8 @@ public partial class CorsOptionsSetup : IConfigureOptions<Microsoft.AspNetCore.C
             builder.SetPreflightMaxAge(TimeSpan.FromSeconds(options.PreflightMaxAge));
         }
 
-        // SignalR 支持
-        if (options.SignalRSupport)
+        // SignalR 支持（允许所有请求头时已包含，只追加到已配置的请求头列表）
+        if (options.SignalRSupport && options.WithHeaders.Length > 0)
         {
             builder.WithHeaders("x-requested-with", "x-signalr-user-agent", "x-signalr-connection-id");
         }

@@ -83,7 +83,10 @@ public static class WebServiceExtensions
             Logging.Log.Information("[WebServiceExtensions] 全局异常处理中间件已启用");
         }
 
-        // CORS 中间件（支持多策略）
+        // 路由
+        app.UseRouting();
+
+        // CORS 中间件（支持多策略，在路由之后，以便读取端点上的 [EnableCors]/[DisableCors]）
         if (options.EnableCors)
         {
             // 尝试获取 CorsOptions 注册的服务
@@ -105,9 +108,6 @@ public static class WebServiceExtensions
             }
             Logging.Log.Information("[WebServiceExtensions] CORS 跨域中间件已启用");
         }
-
-        // 路由
-        app.UseRouting();
 
         // 身份验证和授权
         app.UseAuthentication();

@@ -103,17 +103,19 @@ public class IdempotentAttribute : Attribute, IAsyncActionFilter
 
         try
         {
-            // Arguments are sorted by name so the hash does not depend on dictionary order.
-            var orderedArgs = arguments.OrderBy(kv => kv.Key, StringComparer.Ordinal);
+            // Arguments are sorted by name so the hash does not depend on dictionary order. The
+            // CancellationToken is not part of the request and cannot be serialized.
+            var orderedArgs = arguments.Where(kv => kv.Value is not CancellationToken).OrderBy(kv => kv.Key, StringComparer.Ordinal);
             var json = JsonSerializer.Serialize(orderedArgs, JsonDefaults.Default);
             var hash = SHA256.HashData(Encoding.UTF8.GetBytes(json));
             // Keeps the first 16 hex characters, i.e. 64 bits of the SHA-256.
             return Convert.ToHexString(hash)[..16].ToLowerInvariant();
         }
-        catch
+        catch (Exception ex)
         {
-            // If serialization fails, requests with the same argument count collide on one key.
-            return $"count{arguments.Count}";
+            // 参数无法序列化（如上传文件）时无法区分请求，本次请求使用唯一键，不做重复校验
+            Log.Warning("[Idempotent] 请求参数无法序列化，跳过幂等校验: {Error}", ex.Message);
+            return Guid.NewGuid().ToString("N");
         }
     }
 }

@@ -80,6 +80,12 @@ public class RequestLoggingMiddleware(RequestDelegate next, IOptions<RequestLogg
                 await _next(context);
             }
         }
+        catch when (!context.Response.HasStarted)
+        {
+            // 未处理的异常最终以 500 应答，按 500 记录而非默认的 200
+            context.Response.StatusCode = StatusCodes.Status500InternalServerError;
+            throw;
+        }
         finally
         {
             stopwatch.Stop();
@@ -283,6 +289,11 @@ public class RequestLoggingMiddleware(RequestDelegate next, IOptions<RequestLogg
         var method = request.Method;
         var path = context.Request.Path.Value ?? "/";
         var queryString = _options.LogQueryParameters ? context.Request.QueryString.Value ?? string.Empty : string.Empty;
+        // 查询参数同样掩码敏感字段，如 ?token=xxx
+        if (_options.EnableSensitiveDataFiltering)
+        {
+            queryString = MaskSensitiveData(queryString) ?? string.Empty;
+        }
 
         // 构建日志对象
         var logData = new Dictionary<string, object?>
