@@ -11,6 +11,7 @@ using SyleZo.Core.Grpc.Context;
 using SyleZo.Core.Grpc.Exceptions;
 using SyleZo.Core.Grpc.Health;
 using SyleZo.Core.HealthChecks;
+using SyleZo.Core.HealthChecks.Models;
 using SyleZo.Core.Http;
 
 namespace SyleZo.Core.Tests;
@@ -148,5 +149,7 @@ public class GrpcTests
         body = JsonDocument.Parse(await unhealthy.Content.ReadAsStringAsync()).RootElement;
         Assert.Equal("Unhealthy", body.GetProperty("status").GetString());
         Assert.Equal("down", body.GetProperty("entries").GetProperty("grpc").GetProperty("data").GetProperty("last_error").GetString());
+        new HealthCheckResponse().Entries["grpc"] = new HealthCheckEntryResponse();
+        Assert.Empty(new HealthCheckResponse().Entries);
     }
 }

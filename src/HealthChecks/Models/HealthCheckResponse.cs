@@ -25,7 +25,7 @@ public class HealthCheckResponse
     /// 检查项集合（键为标签名）
     /// </summary>
     [JsonPropertyName("entries")]
-    public Dictionary<string, HealthCheckEntryResponse> Entries { get; set; } = EmptyEntries;
+    public Dictionary<string, HealthCheckEntryResponse> Entries { get; set; } = new(EmptyEntries);
     #endregion
 
     #region 静态字段
