@@ -3,7 +3,7 @@ namespace SyleZo.Core.Exceptions;
 /// <summary>
 /// 友好异常基类（错误码与消息直接返回给客户端）
 /// </summary>
-public class AppFriendlyException(string errorCode, string message) : Exception(message)
+public class AppFriendlyException(string errorCode, string message, Exception? innerException = null) : Exception(message, innerException)
 {
     #region 公共属性
 
@@ -58,7 +58,7 @@ public class AppFriendlyException(string errorCode, string message) : Exception(
 /// <summary>
 /// 业务异常
 /// </summary>
-public class BusinessException(string errorCode, string message) : AppFriendlyException(errorCode, message);
+public class BusinessException(string errorCode, string message, Exception? innerException = null) : AppFriendlyException(errorCode, message, innerException);
 
 /// <summary>
 /// 异常严重程度

@@ -45,7 +45,7 @@ public class GrpcClientException : BusinessException
         GrpcErrorSeverity severity,
         string message,
         Exception? inner = null)
-        : base(MapStatusCodeToErrorCode(statusCode), message)
+        : base(MapStatusCodeToErrorCode(statusCode), message, inner)
     {
         ServiceName = serviceName;
         MethodName = methodName;
@@ -91,7 +91,7 @@ public class GrpcClientException : BusinessException
             rpcEx.StatusCode,
             severity,
             rpcEx.Status.Detail ?? "gRPC error",
-            null);
+            rpcEx);
     }
 
     /// <summary>
@@ -193,6 +193,14 @@ public class GrpcClientException : BusinessException
     {
         StatusCode.Cancelled => "GRPC_CANCELLED",
         StatusCode.Unknown => "GRPC_UNKNOWN",
+        StatusCode.InvalidArgument => "GRPC_INVALID_ARGUMENT",
+        StatusCode.NotFound => "GRPC_NOT_FOUND",
+        StatusCode.AlreadyExists => "GRPC_ALREADY_EXISTS",
+        StatusCode.PermissionDenied => "GRPC_PERMISSION_DENIED",
+        StatusCode.Unauthenticated => "GRPC_UNAUTHENTICATED",
+        StatusCode.FailedPrecondition => "GRPC_FAILED_PRECONDITION",
+        StatusCode.OutOfRange => "GRPC_OUT_OF_RANGE",
+        StatusCode.DataLoss => "GRPC_DATA_LOSS",
         StatusCode.Internal => "GRPC_INTERNAL",
         StatusCode.DeadlineExceeded => "GRPC_DEADLINE_EXCEEDED",
         StatusCode.ResourceExhausted => "GRPC_RESOURCE_EXHAUSTED",
