@@ -113,7 +113,7 @@ public class IdempotentAttribute : Attribute, IAsyncActionFilter
         }
         catch (Exception ex)
         {
-            // 参数无法序列化（如上传文件）时无法区分请求，本次请求使用唯一键，不做重复校验
+            // 参数无法序列化时无法区分请求，本次请求使用唯一键，不做重复校验
             Log.Warning("[Idempotent] 请求参数无法序列化，跳过幂等校验: {Error}", ex.Message);
             return Guid.NewGuid().ToString("N");
         }
