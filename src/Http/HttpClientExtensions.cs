@@ -5,7 +5,6 @@ namespace SyleZo.Core.Http;
 using System.Net;
 using SyleZo.Core.Configuration.Extensions;
 using SyleZo.Core.Logging;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http.Resilience;
 

@@ -6,10 +6,6 @@ using Microsoft.Extensions.Options;
 
 namespace SyleZo.Core.Http;
 
-using global::SyleZo.Core.Logging;
-using global::SyleZo.Core.Serialization;
-using Microsoft.Extensions.Options;
-
 /// <summary>
 /// 远程服务 HTTP 客户端实现
 /// </summary>

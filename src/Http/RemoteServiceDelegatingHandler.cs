@@ -4,10 +4,8 @@ using Microsoft.Extensions.Options;
 namespace SyleZo.Core.Http;
 
 using System.Net.Http.Headers;
-using SyleZo.Core.Logging;
 using SyleZo.Core.ServiceDiscovery;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Options;
 
 /// <summary>
 /// 远程服务调用 Handler：自动透传追踪头 + 服务发现 + 弹性管道

@@ -6,14 +6,9 @@ using StackExchange.Redis;
 
 namespace SyleZo.Core.Realtime;
 
-using global::SyleZo.Core.Caching.Configuration;
 using global::SyleZo.Core.Logging;
-using Microsoft.AspNetCore.SignalR;
-using Microsoft.AspNetCore.SignalR.StackExchangeRedis;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
-using StackExchange.Redis;
 
 /// <summary>
 /// SignalR HubOptions 延迟配置器
