@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using SyleZo.Core.Results;
@@ -23,7 +24,7 @@ public class DataValidationFilter : IAsyncActionFilter
 
             // With no error message at all, a fixed fallback message is used.
             context.Result = new BadRequestObjectResult(
-                ApiResult.Fail(400, firstError?.ErrorMessage ?? "输入参数验证失败"));
+                ApiResult.Fail(StatusCodes.Status400BadRequest, firstError?.ErrorMessage ?? "输入参数验证失败"));
 
             return;
         }

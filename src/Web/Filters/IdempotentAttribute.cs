@@ -1,6 +1,7 @@
 using SyleZo.Core.Caching;
 using SyleZo.Core.Logging;
 using SyleZo.Core.Serialization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.DependencyInjection;
@@ -55,7 +56,7 @@ public class IdempotentAttribute : Attribute, IAsyncActionFilter
         if (!isFirstRequest)
         {
             Log.Debug("[Idempotent] 重复请求已忽略: {Key}", key);
-            context.Result = new StatusCodeResult(409);
+            context.Result = new StatusCodeResult(StatusCodes.Status409Conflict);
             return;
         }
 
