@@ -13,7 +13,6 @@ internal sealed class RemoteServiceClient : IRemoteServiceClient
 {
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly RemoteServiceOptions _options;
-    private const string HttpClientName = "SyleZo.RemoteService";
 
     public RemoteServiceClient(
         IHttpClientFactory httpClientFactory,
@@ -86,7 +85,7 @@ internal sealed class RemoteServiceClient : IRemoteServiceClient
         ArgumentException.ThrowIfNullOrWhiteSpace(serviceName);
         ArgumentException.ThrowIfNullOrWhiteSpace(relativePath);
 
-        var client = _httpClientFactory.CreateClient(HttpClientName);
+        var client = _httpClientFactory.CreateClient(HttpClientExtensions.HttpClientName);
 
         // 构建请求 URI: http://{serviceName}{relativePath}
         var normalizedPath = relativePath.StartsWith('/') ? relativePath : "/" + relativePath;

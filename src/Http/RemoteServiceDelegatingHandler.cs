@@ -132,7 +132,7 @@ public sealed class RemoteServiceDelegatingHandler : DelegatingHandler
             }
 
             AddIdentityHeader("x-tenant-id", user.FindFirst("etur:tenant_id")?.Value);
-            AddIdentityHeader("x-user-id", user.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value);
+            AddIdentityHeader("x-user-id", user.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value);
             // 用户名可能含非 ASCII 字符，按百分号编码后再作为请求头
             AddIdentityHeader("x-user-name", user.Identity.Name is { } userName ? Uri.EscapeDataString(userName) : null);
         }

@@ -72,13 +72,13 @@ public static class SignalRExtensions
 
         // SignalR:RedisConnectionString wins; Cache:ConnectionString is only used when it is null
         // or empty.
-        var signalrConnStr = configuration?.GetSection("SignalR")?["RedisConnectionString"];
+        var signalrConnStr = configuration?.GetSection(SignalROptions.SectionName)?["RedisConnectionString"];
         if (string.IsNullOrEmpty(signalrConnStr))
-            signalrConnStr = configuration?.GetSection("Cache")?["ConnectionString"];
+            signalrConnStr = configuration?.GetSection(CacheOptions.SectionName)?["ConnectionString"];
 
         // Without a configured prefix every instance shares "sylezo-signalr"; instances must use
         // the same prefix to see each other's messages.
-        var channelPrefix = configuration?.GetSection("SignalR")?["RedisChannelPrefix"] ?? "sylezo-signalr";
+        var channelPrefix = configuration?.GetSection(SignalROptions.SectionName)?["RedisChannelPrefix"] ?? "sylezo-signalr";
 
         if (!string.IsNullOrEmpty(signalrConnStr))
         {

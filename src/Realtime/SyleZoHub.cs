@@ -22,7 +22,7 @@ public abstract class SyleZoHub : Hub
     /// <summary>
     /// 连接时的用户 ID（从 ClaimTypes.NameIdentifier 提取）
     /// </summary>
-    protected string? UserId => Context.User?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+    protected string? UserId => Context.User?.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
 
     /// <summary>
     /// 连接时的租户 ID（从 etur:tenant_id claim 提取）

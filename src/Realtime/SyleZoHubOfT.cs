@@ -31,7 +31,7 @@ public abstract class SyleZoHub<THub> : Hub where THub : Hub
     /// <summary>
     /// 从 JWT 声明中提取的用户 ID（ClaimTypes.NameIdentifier）。
     /// </summary>
-    protected string? UserId => Context.User?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+    protected string? UserId => Context.User?.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
 
     /// <summary>
     /// 从 JWT 声明中提取的租户 ID。

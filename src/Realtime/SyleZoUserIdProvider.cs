@@ -18,5 +18,5 @@ public sealed class SyleZoUserIdProvider : IUserIdProvider
     /// 防止前端伪造 X-User-Id Header 冒充他人接收推送。
     /// </remarks>
     public string? GetUserId(HubConnectionContext connection)
-        => connection.User?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        => connection.User?.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
 }
