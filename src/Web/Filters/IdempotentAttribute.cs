@@ -87,12 +87,12 @@ public class IdempotentAttribute : Attribute, IAsyncActionFilter
 
         // Requests without a "sub" claim all share "anon", so identical anonymous requests block
         // one another.
-        var orgId = context.HttpContext.User?.FindFirst("sub")?.Value ?? "anon";
+        var userId = context.HttpContext.User?.FindFirst("sub")?.Value ?? "anon";
         var httpMethod = context.HttpContext.Request.Method;
         var url = context.HttpContext.Request.Path.ToString();
         var paramsHash = ComputeParamsHash(context.ActionArguments);
 
-        return $"{prefix}:{orgId}:{httpMethod}:{url}:{paramsHash}";
+        return $"{prefix}:{userId}:{httpMethod}:{url}:{paramsHash}";
     }
 
     private static string ComputeParamsHash(IDictionary<string, object?> arguments)
