@@ -35,7 +35,7 @@ public class GrpcContext : IRequestContextInfo
  
         var headers = context.RequestHeaders;
  
-        var grpcContext = new GrpcContext
+        return new GrpcContext
         {
             // ⚠️ 关键：保存原始 Metadata 用于透传转发
             RawMetadata = headers,
@@ -71,8 +71,6 @@ public class GrpcContext : IRequestContextInfo
             Deadline = TryParseDeadline(GetHeaderValue(headers, "x-deadline")),
             OriginalTimeoutMs = TryParseInt(GetHeaderValue(headers, "x-timeout-ms"))
         };
- 
-        return grpcContext;
     }
 
     /// <summary>

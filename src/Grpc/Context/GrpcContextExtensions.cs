@@ -129,8 +129,7 @@ public static class GrpcContextExtensions
     /// <returns>当前 Activity 的 TraceId，缺失时为 null</returns>
     public static string? GetTraceId<T>(this T message) where T : class
     {
-        var current = System.Diagnostics.Activity.Current;
-        return current?.TraceId.ToString();
+        return System.Diagnostics.Activity.Current?.TraceId.ToString();
     }
     #endregion
 }

@@ -75,7 +75,7 @@ public class GrpcServerHealthStatus
     {
         lock (_lock)
         {
-            var details = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 ["service_name"] = ServiceName,
                 ["start_time"] = StartTime.ToString("O"),
@@ -83,8 +83,6 @@ public class GrpcServerHealthStatus
                 ["last_check_time"] = _lastCheckTime?.ToString("O") ?? "N/A",
                 ["last_error"] = _lastError ?? "None"
             };
-
-            return details;
         }
     }
 

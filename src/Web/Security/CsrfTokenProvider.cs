@@ -20,13 +20,7 @@ public partial class CsrfTokenProvider : ICsrfTokenProvider
         // Both dependencies are checked eagerly, so a missing options value fails at construction
         // rather than at first use.
         _antiforgery = antiforgery ?? throw new ArgumentNullException(nameof(antiforgery));
-        var loadedOptions = options != null ? options.Value : null;
-        if (loadedOptions == null)
-        {
-            throw new ArgumentNullException(nameof(options));
-        }
-
-        _options = loadedOptions;
+        _options = options?.Value ?? throw new ArgumentNullException(nameof(options));
     }
 
     /// <summary>
