@@ -7,7 +7,7 @@ namespace SyleZo.Core.HealthChecks.Models;
 /// </summary>
 public class HealthCheckEntryResponse
 {
-    #region 公共方法
+    #region 公共属性
 
     /// <summary>
     /// 检查项状态：Healthy / Degraded / Unhealthy

@@ -7,7 +7,7 @@ namespace SyleZo.Core.HealthChecks.Models;
 /// </summary>
 public class HealthCheckResponse
 {
-    #region 公共方法
+    #region 公共属性
 
     /// <summary>
     /// 当前服务聚合状态：Healthy / Degraded / Unhealthy
