@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using SyleZo.Core.Exceptions;
 
 namespace SyleZo.Core.Results;
@@ -103,5 +104,5 @@ public static class UnifyContext
     /// 根据异常获取 HTTP 状态码：友好异常 400，其他 500
     /// </summary>
     public static int GetStatusCode(Exception exception)
-        => exception is AppFriendlyException ? 400 : 500;
+        => exception is AppFriendlyException ? StatusCodes.Status400BadRequest : StatusCodes.Status500InternalServerError;
 }
